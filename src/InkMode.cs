@@ -1,0 +1,3 @@
+namespace KantanBroadcast;
+
+public enum InkMode { Off, Pen, Eraser }

@@ -1,0 +1,78 @@
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization=true)]
+namespace KantanBroadcast.Tests;
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+public sealed class MainFormTests : IDisposable
+{
+    private readonly string dir=Directory.CreateDirectory(Path.Combine(Path.GetTempPath(),"kb-test-"+Guid.NewGuid().ToString("N"))).FullName;
+    public void Dispose() { Directory.Delete(dir,true); }
+
+    private string NewFile(string name) { var f=Path.Combine(dir,name); Directory.CreateDirectory(Path.GetDirectoryName(f)); File.WriteAllBytes(f,new byte[0]); return f; }
+
+    [Fact]
+    public void WhatTheWindowSavesComesBackAtTheNextLoad()
+    {
+        using (var form=new MainForm(dir))
+        {
+            form.Show(); form.AddPage("入場"); form.Register(new[]{NewFile("a.mp3")},true);
+            form.Data.inkDocuments["x"]=new() { new InkStrokeData{points=new() { new InkPointData{x=.5F,y=.25F} },color=7} };
+            form.WindowState=FormWindowState.Normal; form.Size=new System.Drawing.Size(1000,700); form.Close();
+        }
+        var data=new MainForm(dir).Data;
+        Assert.Equal(new[]{"操作練習","本番用","入場"},data.pages.Select(p=>p.name));
+        Assert.Equal(2,data.currentPage);
+        Assert.Equal(Path.Combine(dir,"a.mp3"),data.pages[2].songs.Single().path);
+        Assert.Equal(.25F,data.inkDocuments["x"][0].points[0].y);
+        Assert.Equal(1000,data.windowWidth);
+        Assert.True(data.splitterRatio>0);
+    }
+
+    [Fact]
+    public void AnUnreadableFileGivesTheTwoDefaultPages()
+    {
+        File.WriteAllText(Path.Combine(dir,"broadcast-data.json"),"{ not json");
+        Assert.Equal(new[]{"操作練習","本番用"},new MainForm(dir).Data.pages.Select(p=>p.name));
+    }
+
+    [Fact]
+    public void ADroppedFolderAddsOnlyItsSongsToTheCurrentPageAsCopies()
+    {
+        NewFile("drop/a.mp3"); NewFile("drop/b.txt");
+        var form=new MainForm(dir); form.ShowPage(1); form.CopyBox.Checked=true;
+        form.Register(new[]{Path.Combine(dir,"drop")},true);
+        var item=form.Data.pages[1].songs.Single();
+        Assert.Equal("a.mp3",item.name);
+        Assert.Equal(Path.Combine(dir,"放送素材","a.mp3"),item.path);
+        Assert.True(File.Exists(item.path));
+        Assert.Empty(form.Data.pages[0].songs);
+        Assert.Empty(form.Data.pages[1].displays);
+    }
+
+    [Fact]
+    public void PagesAreAddedRenamedAndDeletedUnlessLocked()
+    {
+        var form=new MainForm(dir); var pages=form.Data.pages;
+        form.AddPage(""); form.AddPage("閉会式");
+        Assert.Equal(3,pages.Count); Assert.Equal(2,form.Data.currentPage);
+        form.RenamePage("開会式"); Assert.Equal("開会式",pages[2].name);
+        form.LockBox.Checked=true;
+        form.AddPage("x"); form.RenamePage("y"); form.DeletePage();
+        Assert.Equal(new[]{"操作練習","本番用","開会式"},pages.Select(p=>p.name));
+        form.LockBox.Checked=false;
+        form.DeletePage(); form.DeletePage(); form.DeletePage();
+        Assert.Equal("操作練習",pages.Single().name);
+    }
+
+    [Fact]
+    public void HelpHoldsFiveTabsAndClosesByItsButton()
+    {
+        var help=new HelpForm(); help.Show();
+        Assert.Equal(5,help.Controls.OfType<TabControl>().Single().TabPages.Count);
+        help.Controls.OfType<Panel>().Single().Controls.OfType<Button>().Single(b=>b.Text=="閉じる").PerformClick();
+        Assert.True(help.IsDisposed);
+    }
+}
