@@ -48,9 +48,9 @@ namespace KantanBroadcast
 
         private static object CreatePlayer()
         {
-            Type t = Type.GetTypeFromProgID("WMPlayer.OCX");
-            if (t == null) throw new InvalidOperationException("Windows Media Playerの再生機能が見つかりません。");
-            object p = Activator.CreateInstance(t);
+            object p;
+            try { p = Microsoft.VisualBasic.Interaction.CreateObject("WMPlayer.OCX"); }
+            catch (Exception e) { throw new InvalidOperationException("Windows Media Playerの再生機能が見つかりません。", e); }
             dynamic dp = p;
             // With autoStart off, setting URL only loads the clip, so preloading never starts
             // playback.

@@ -21,6 +21,15 @@ internal sealed class MainForm : Form
     private readonly BufferedFlowLayoutPanel songList=List(),displayList=List();
     private readonly Label message=new Label{AutoSize=true,ForeColor=Color.Firebrick,Margin=new Padding(8,8,0,0)};
     private readonly Button[] pageButtons;
+    internal readonly AudioPlayer Player=new AudioPlayer();
+    private readonly Button playButton;
+    private readonly LevelMeter meter=new LevelMeter{Size=new Size(56,30),Margin=new Padding(8,4,8,0)};
+    private readonly Label volumeLabel=new Label{AutoSize=true,Margin=new Padding(8,10,0,0)},timeLabel=new Label{AutoSize=true,Text="0:00",Margin=new Padding(0,10,0,0)};
+    private readonly Timer playTimer=new Timer{Interval=100};
+    private int songIndex;
+    private bool ducked,started;
+    internal int Volume { get; private set; }=80;
+    internal bool Playing { get; private set; }
 
     public MainForm(string folder)
     {
@@ -36,10 +45,15 @@ internal sealed class MainForm : Form
         pageBox.SelectedIndexChanged+=(_,__)=>{ if (pageBox.SelectedIndex>=0&&pageBox.SelectedIndex!=Data.currentPage) ShowPage(pageBox.SelectedIndex); };
         LockBox.Checked=Data.pageManagementLocked;
         LockBox.CheckedChanged+=(_,__)=>{ Data.pageManagementLocked=LockBox.Checked; EnablePageButtons(); Save(); };
+        playButton=Tool("再生",(_,__)=>TogglePlay());
+        var controls=new FlowLayoutPanel{Dock=DockStyle.Bottom,AutoSize=true,Padding=new Padding(4)};
+        controls.Controls.AddRange(new Control[]{playButton,Tool("緊急停止",(_,__)=>EmergencyStop()),volumeLabel,meter,timeLabel});
+        split.Panel1.Controls.Add(controls);
         Side(split.Panel1,"曲（ファイル・フォルダをドロップして登録）",songList,true);
         Side(split.Panel2,"表示素材（ファイル・フォルダをドロップして登録）",displayList,false);
         Controls.Add(split); Controls.Add(top);
-        EnablePageButtons(); RefreshPages();
+        playTimer.Tick+=(_,__)=>Tick(); playTimer.Start();
+        ShowVolume(); EnablePageButtons(); RefreshPages();
     }
 
     private PageData Page { get { return Data.pages[Data.currentPage]; } }
@@ -83,7 +97,7 @@ internal sealed class MainForm : Form
         var bounds=WindowState==FormWindowState.Normal?Bounds:RestoreBounds;
         Data.windowWidth=bounds.Width; Data.windowHeight=bounds.Height; Data.windowMaximized=WindowState==FormWindowState.Maximized;
         Data.splitterDistance=split.SplitterDistance; Data.splitterRatio=split.SplitterDistance/(double)Math.Max(1,split.Width);
-        Save();
+        Save(); playTimer.Stop(); Player.Dispose();
     }
 
     private void RefreshPages()
@@ -94,12 +108,13 @@ internal sealed class MainForm : Form
 
     internal void ShowPage(int index)
     {
-        Data.currentPage=index; pageBox.SelectedIndex=index; FillLists(); Save();
+        Data.currentPage=index; pageBox.SelectedIndex=index; songIndex=0; FillLists(); Save();
+        Player.Preload(Page.songs.Select(s=>s.path)); Stopped();
     }
 
     private void FillLists()
     {
-        Fill(songList,Page.songs,i=>{});
+        Fill(songList,Page.songs,SelectSong); SelectSong(songIndex);
         Fill(displayList,Page.displays,i=>{});
     }
 
@@ -140,6 +155,73 @@ internal sealed class MainForm : Form
         File.Copy(file,copy); return copy;
     }
 
+    protected override bool ProcessCmdKey(ref Message msg,Keys keyData) { return HandleKey(keyData)||base.ProcessCmdKey(ref msg,keyData); }
+
+    // A focused button clicks when Space or Enter is released, so those releases never reach it.
+    protected override bool ProcessKeyPreview(ref Message m)
+    {
+        var key=(Keys)(int)m.WParam&Keys.KeyCode;
+        return m.Msg==0x101&&(key==Keys.Space||key==Keys.Enter)||base.ProcessKeyPreview(ref m);
+    }
+
+    /// <summary>
+    /// Runs before the focused control sees the key, so a focused button never takes Enter or Space.
+    /// </summary>
+    internal bool HandleKey(Keys key)
+    {
+        switch (key)
+        {
+            case Keys.Enter: TogglePlay(); return true;
+            case Keys.Space: EmergencyStop(); return true;
+            case Keys.Left: SelectSong(songIndex-1); return true;
+            case Keys.Right: SelectSong(songIndex+1); return true;
+            case Keys.Up: ChangeVolume(2); return true;
+            case Keys.Down: ChangeVolume(-2); return true;
+            case Keys.D: ducked=!ducked; ChangeVolume(0); return true;
+            case Keys.Shift|Keys.Up: if (!Playing&&Data.currentPage>0) ShowPage(Data.currentPage-1); return true;
+            case Keys.Shift|Keys.Down: if (!Playing&&Data.currentPage<Data.pages.Count-1) ShowPage(Data.currentPage+1); return true;
+        }
+        return false;
+    }
+
+    private void SelectSong(int index)
+    {
+        songIndex=Math.Max(0,Math.Min(Page.songs.Count-1,index));
+        for (int i=0;i<songList.Controls.Count;i++) songList.Controls[i].BackColor=i==songIndex?Color.FromArgb(255,226,150):Color.White;
+    }
+
+    private void TogglePlay()
+    {
+        if (Playing) { Player.Stop(); Stopped(); return; }
+        if (songIndex>=Page.songs.Count) return;
+        try { Player.Open(Page.songs[songIndex].path); ChangeVolume(0); Player.PlayFromStart(); }
+        catch (Exception e) { message.Text=e.Message; return; }
+        Playing=true; started=false; meter.Moving=true; playButton.Text="停止"; message.Text="";
+    }
+
+    private void EmergencyStop() { Player.Stop(); Stopped(); }
+
+    private void Stopped() { Playing=false; meter.Moving=false; meter.Invalidate(); playButton.Text="再生"; }
+
+    private void ChangeVolume(int step)
+    {
+        Volume=Math.Max(0,Math.Min(100,Volume+step));
+        // Ducking plays at a third of the set volume, so D again returns to it unchanged.
+        Player.SetVolume(ducked?Volume/3:Volume); ShowVolume();
+    }
+
+    private void ShowVolume() { volumeLabel.Text="音量 "+Volume+"%"+(ducked?"（ダッキング中）":""); }
+
+    private void Tick()
+    {
+        if (!Playing) return;
+        var mode=Player.Mode;
+        // A player may pass other states before it plays, so only "stopped" or leaving "playing" ends the song.
+        if (mode=="playing") started=true; else if (started||mode=="stopped") { Stopped(); return; }
+        meter.Frame=(meter.Frame+1)%5; meter.Invalidate();
+        var t=TimeSpan.FromMilliseconds(Player.Position); timeLabel.Text=(int)t.TotalMinutes+":"+t.Seconds.ToString("00");
+    }
+
     private void EnablePageButtons() { foreach (var b in pageButtons) b.Enabled=!Data.pageManagementLocked; }
 
     internal void AddPage(string name)
@@ -151,7 +233,7 @@ internal sealed class MainForm : Form
     internal void RenamePage(string name)
     {
         if (Data.pageManagementLocked||string.IsNullOrWhiteSpace(name)) return;
-        Page.name=name.Trim(); RefreshPages();
+        Page.name=name.Trim(); pageBox.Items[Data.currentPage]=Page.name; Save();
     }
 
     internal void DeletePage()

@@ -11,7 +11,22 @@ public sealed class MainFormTests : IDisposable
     private readonly string dir=Directory.CreateDirectory(Path.Combine(Path.GetTempPath(),"kb-test-"+Guid.NewGuid().ToString("N"))).FullName;
     public void Dispose() { Directory.Delete(dir,true); }
 
-    private string NewFile(string name) { var f=Path.Combine(dir,name); Directory.CreateDirectory(Path.GetDirectoryName(f)); File.WriteAllBytes(f,new byte[0]); return f; }
+    private string NewFile(string name,byte[] bytes=null) { var f=Path.Combine(dir,name); Directory.CreateDirectory(Path.GetDirectoryName(f)); File.WriteAllBytes(f,bytes??new byte[0]); return f; }
+
+    /// <summary>A silent 8 kHz, 8-bit mono .wav of the given length.</summary>
+    internal static byte[] Wav(double seconds)
+    {
+        int size=(int)(8000*seconds); var s=new MemoryStream(); var w=new BinaryWriter(s);
+        w.Write("RIFF".ToCharArray()); w.Write(36+size); w.Write("WAVEfmt ".ToCharArray()); w.Write(16); w.Write((short)1); w.Write((short)1);
+        w.Write(8000); w.Write(8000); w.Write((short)1); w.Write((short)8); w.Write("data".ToCharArray()); w.Write(size); w.Write(new byte[size]);
+        return s.ToArray();
+    }
+
+    private MainForm FormWithSongs(params double[] seconds)
+    {
+        var form=new MainForm(dir);
+        form.Register(seconds.Select((s,i)=>NewFile("song"+i+".wav",Wav(s))),true); return form;
+    }
 
     [Fact]
     public void WhatTheWindowSavesComesBackAtTheNextLoad()
@@ -65,6 +80,33 @@ public sealed class MainFormTests : IDisposable
         form.LockBox.Checked=false;
         form.DeletePage(); form.DeletePage(); form.DeletePage();
         Assert.Equal("操作練習",pages.Single().name);
+    }
+
+    [Fact]
+    public void EnterPlaysAndStopsSpaceOnlyStopsAndASongEndStopsTheWindow()
+    {
+        using var form=FormWithSongs(60,.3);
+        form.HandleKey(Keys.Space); Assert.NotEqual("playing",form.Player.Mode);
+        form.HandleKey(Keys.Enter); Assert.Equal("playing",form.Player.Mode); Assert.True(form.Playing);
+        form.HandleKey(Keys.Enter); Assert.Equal("stopped",form.Player.Mode); Assert.False(form.Playing);
+        form.HandleKey(Keys.Enter); form.HandleKey(Keys.Space); Assert.Equal("stopped",form.Player.Mode); Assert.False(form.Playing);
+        form.HandleKey(Keys.Right); form.HandleKey(Keys.Enter); Assert.True(form.Playing);
+        System.Threading.Thread.Sleep(500); Application.DoEvents();
+        Assert.False(form.Playing);
+    }
+
+    [Fact]
+    public void VolumeKeysStopAtTheEndsAndPagesStayWhileASongPlays()
+    {
+        using var form=FormWithSongs(60);
+        for (int i=0;i<60;i++) form.HandleKey(Keys.Up);
+        Assert.Equal(100,form.Volume);
+        for (int i=0;i<60;i++) form.HandleKey(Keys.Down);
+        Assert.Equal(0,form.Volume);
+        form.HandleKey(Keys.Enter); form.HandleKey(Keys.Shift|Keys.Down);
+        Assert.Equal(0,form.Data.currentPage);
+        form.HandleKey(Keys.Enter); form.HandleKey(Keys.Shift|Keys.Down);
+        Assert.Equal(1,form.Data.currentPage);
     }
 
     [Fact]
