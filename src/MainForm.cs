@@ -1,6 +1,7 @@
 namespace KantanBroadcast;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -30,6 +31,14 @@ internal sealed class MainForm : Form
     private bool ducked,started;
     internal int Volume { get; private set; }=80;
     internal bool Playing { get; private set; }
+    internal readonly InkViewer Viewer=new InkViewer{Dock=DockStyle.Fill,BackColor=Color.DimGray};
+    private readonly Panel viewerHost=new Panel{Dock=DockStyle.Fill,AutoScroll=true,BackColor=Color.DimGray};
+    private readonly Label pageLabel=new Label{AutoSize=true,Margin=new Padding(4,8,8,0)};
+    private readonly Button fitButton;
+    private FileItem shownItem;
+    private List<string> shownPages;
+    private int shownPage;
+    private string inkKey;
 
     public MainForm(string folder)
     {
@@ -48,12 +57,25 @@ internal sealed class MainForm : Form
         playButton=Tool("再生",(_,__)=>TogglePlay());
         var controls=new FlowLayoutPanel{Dock=DockStyle.Bottom,AutoSize=true,Padding=new Padding(4)};
         controls.Controls.AddRange(new Control[]{playButton,Tool("緊急停止",(_,__)=>EmergencyStop()),volumeLabel,meter,timeLabel});
-        split.Panel1.Controls.Add(controls);
+        // Docking runs in reverse add order, so the fill control is added first and gets what is left.
         Side(split.Panel1,"曲（ファイル・フォルダをドロップして登録）",songList,true);
+        split.Panel1.Controls.Add(controls);
+        fitButton=Tool("",(_,__)=>{ Data.viewerFit=Data.viewerFit=="width"?"length":"width"; Save(); Fit(); });
+        var bar=new FlowLayoutPanel{Dock=DockStyle.Bottom,AutoSize=true,Padding=new Padding(4)};
+        bar.Controls.AddRange(new Control[]{Tool("前のページ",(_,__)=>MovePage(-1)),Tool("次のページ",(_,__)=>MovePage(1)),pageLabel,fitButton,
+            Tool("ペン",(_,__)=>Viewer.Mode=InkMode.Pen),Tool("消しゴム",(_,__)=>Viewer.Mode=InkMode.Eraser),Tool("手書きオフ",(_,__)=>Viewer.Mode=InkMode.Off),
+            Tool("色",(_,__)=>{ using var dialog=new ColorDialog{Color=Viewer.InkColor}; if (dialog.ShowDialog(this)==DialogResult.OK) Viewer.InkColor=dialog.Color; }),
+            Tool("元に戻す",(_,__)=>Viewer.UndoInk()),Tool("全消去",(_,__)=>Viewer.ClearInk())});
+        viewerHost.Controls.Add(Viewer); split.Panel2.Controls.Add(viewerHost); split.Panel2.Controls.Add(bar);
+        displayList.Dock=DockStyle.Top; displayList.Height=150;
         Side(split.Panel2,"表示素材（ファイル・フォルダをドロップして登録）",displayList,false);
+        viewerHost.Resize+=(_,__)=>Fit();
+        // The wheel reaches the form from the viewer on Windows and directly under Mono, so it is taken here by the pointer's place.
+        MouseWheel+=(_,e)=>{ if (Data.viewerFit!="width"&&viewerHost.ClientRectangle.Contains(viewerHost.PointToClient(MousePosition))) MovePage(e.Delta<0?1:-1); };
+        Viewer.InkChanged=()=>{ if (inkKey!=null&&!Data.inkDocuments.ContainsKey(inkKey)) Data.inkDocuments[inkKey]=Viewer.Strokes; Save(); };
         Controls.Add(split); Controls.Add(top);
         playTimer.Tick+=(_,__)=>Tick(); playTimer.Start();
-        ShowVolume(); EnablePageButtons(); RefreshPages();
+        ShowVolume(); EnablePageButtons(); RefreshPages(); ShowDisplayPage();
     }
 
     private PageData Page { get { return Data.pages[Data.currentPage]; } }
@@ -115,7 +137,7 @@ internal sealed class MainForm : Form
     private void FillLists()
     {
         Fill(songList,Page.songs,SelectSong); SelectSong(songIndex);
-        Fill(displayList,Page.displays,i=>{});
+        Fill(displayList,Page.displays,ShowDisplay);
     }
 
     private static void Fill(BufferedFlowLayoutPanel list,List<FileItem> items,Action<int> click)
@@ -178,6 +200,8 @@ internal sealed class MainForm : Form
             case Keys.Up: ChangeVolume(2); return true;
             case Keys.Down: ChangeVolume(-2); return true;
             case Keys.D: ducked=!ducked; ChangeVolume(0); return true;
+            case Keys.PageUp: MovePage(-1); return true;
+            case Keys.PageDown: MovePage(1); return true;
             case Keys.Shift|Keys.Up: if (!Playing&&Data.currentPage>0) ShowPage(Data.currentPage-1); return true;
             case Keys.Shift|Keys.Down: if (!Playing&&Data.currentPage<Data.pages.Count-1) ShowPage(Data.currentPage+1); return true;
         }
@@ -220,6 +244,66 @@ internal sealed class MainForm : Form
         if (mode=="playing") started=true; else if (started||mode=="stopped") { Stopped(); return; }
         meter.Frame=(meter.Frame+1)%5; meter.Invalidate();
         var t=TimeSpan.FromMilliseconds(Player.Position); timeLabel.Text=(int)t.TotalMinutes+":"+t.Seconds.ToString("00");
+    }
+
+    internal void ShowDisplay(int index)
+    {
+        if (index<0||index>=Page.displays.Count) return;
+        shownItem=Page.displays[index]; shownPages=null; shownPage=0; ShowDisplayPage();
+    }
+
+    private void MovePage(int step)
+    {
+        if (shownPages==null||shownPage+step<0||shownPage+step>=shownPages.Count) return;
+        shownPage+=step; ShowDisplayPage();
+    }
+
+    private void ShowDisplayPage()
+    {
+        var old=Viewer.Image; Viewer.Image=null; old?.Dispose(); Viewer.Strokes=new List<InkStrokeData>(); inkKey=null; pageLabel.Text="";
+        if (shownItem!=null)
+            try
+            {
+                bool pdf=Path.GetExtension(shownItem.path).Equals(".pdf",StringComparison.OrdinalIgnoreCase);
+                shownPages??=pdf?PdfPages(shownItem):new List<string>{shownItem.path};
+                // Copied from memory, so the file stays free to be replaced while it is shown.
+                using (var stream=new MemoryStream(File.ReadAllBytes(shownPages[shownPage]))) using (var image=Image.FromStream(stream)) Viewer.Image=new Bitmap(image);
+                inkKey=pdf?shownItem.id+"#"+(shownPage+1):shownItem.id;
+                if (Data.inkDocuments.TryGetValue(inkKey,out var strokes)) Viewer.Strokes=strokes;
+                if (pdf) pageLabel.Text=(shownPage+1)+" / "+shownPages.Count;
+                message.Text="";
+            }
+            catch (Exception) { message.Text="「"+shownItem.name+"」を表示できませんでした。"; shownItem=null; shownPages=null; }
+        Fit(); Viewer.Invalidate();
+    }
+
+    /// <summary>
+    /// Turns a PDF into one PNG a page with Poppler's pdftoppm, once per item, under the temp folder.
+    /// </summary>
+    private List<string> PdfPages(FileItem item)
+    {
+        var dir=Path.Combine(Path.GetTempPath(),"KantanBroadcast",item.id);
+        if (!Directory.Exists(dir)||Directory.GetFiles(dir,"*.png").Length==0)
+        {
+            Directory.CreateDirectory(dir);
+            var tool=Path.Combine(folder,"PDF表示部品","pdftoppm.exe"); if (!File.Exists(tool)) tool="pdftoppm";
+            using var process=Process.Start(new ProcessStartInfo(tool,"-r 150 -png \""+item.path+"\" \""+Path.Combine(dir,"page")+"\"")
+                {UseShellExecute=false,CreateNoWindow=true,RedirectStandardError=true});
+            process.StandardError.ReadToEnd(); process.WaitForExit();
+            if (process.ExitCode!=0) { Directory.Delete(dir,true); throw new IOException(); }
+        }
+        return Directory.GetFiles(dir,"*.png").OrderBy(f=>f,StringComparer.Ordinal).ToList();
+    }
+
+    /// <summary>
+    /// "length" fits the whole page in the viewer; "width" fits the page's width and scrolls.
+    /// </summary>
+    private void Fit()
+    {
+        bool width=Data.viewerFit=="width"; fitButton.Text=width?"表示：用紙幅":"表示：用紙長";
+        if (!width||Viewer.Image==null) { viewerHost.AutoScrollPosition=Point.Empty; Viewer.Dock=DockStyle.Fill; return; }
+        int w=viewerHost.ClientSize.Width-SystemInformation.VerticalScrollBarWidth;
+        Viewer.Dock=DockStyle.None; Viewer.Bounds=new Rectangle(viewerHost.AutoScrollPosition,new Size(w,w*Viewer.Image.Height/Viewer.Image.Width));
     }
 
     private void EnablePageButtons() { foreach (var b in pageButtons) b.Enabled=!Data.pageManagementLocked; }

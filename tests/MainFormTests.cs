@@ -2,7 +2,10 @@
 namespace KantanBroadcast.Tests;
 using System;
 using System.IO;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -107,6 +110,63 @@ public sealed class MainFormTests : IDisposable
         Assert.Equal(0,form.Data.currentPage);
         form.HandleKey(Keys.Enter); form.HandleKey(Keys.Shift|Keys.Down);
         Assert.Equal(1,form.Data.currentPage);
+    }
+
+    private MainForm FormShowing(string name,byte[] bytes)
+    {
+        var form=new MainForm(dir); form.Register(new[]{NewFile(name,bytes)},false); form.Show(); form.ShowDisplay(0); form.Viewer.Mode=InkMode.Pen; return form;
+    }
+
+    private static byte[] Png(int width,int height) { using var image=new Bitmap(width,height); var s=new MemoryStream(); image.Save(s,ImageFormat.Png); return s.ToArray(); }
+
+    private static void Mouse(InkViewer viewer,string what,int x,int y)
+    {
+        typeof(InkViewer).GetMethod("OnMouse"+what,BindingFlags.NonPublic|BindingFlags.Instance).Invoke(viewer,new object[]{new MouseEventArgs(MouseButtons.Left,1,x,y,0)});
+    }
+
+    private static void Draw(InkViewer viewer,int x,int y) { Mouse(viewer,"Down",x,y); Mouse(viewer,"Move",x+10,y+2); Mouse(viewer,"Up",x+10,y+2); }
+
+    [Fact]
+    public void PenStrokesOnAShownImageAreKeptUnderItsIdAndPressesOutsideItAddNothing()
+    {
+        string id;
+        using (var form=FormShowing("wide.png",Png(200,20)))
+        {
+            var viewer=form.Viewer; id=form.Data.pages[0].displays[0].id;
+            Draw(viewer,viewer.Width/4,2); Draw(viewer,viewer.Width/2,viewer.ClientSize.Height-4);
+            var stroke=form.Data.inkDocuments[id].Single();
+            Assert.All(stroke.points,p=>{ Assert.InRange(p.x,0,1); Assert.InRange(p.y,0,1); });
+            form.Close();
+        }
+        Assert.Single(new MainForm(dir).Data.inkDocuments[id]);
+    }
+
+    [Fact]
+    public void TheEraserRemovesTheStrokeItTouchesAndUndoTheNewest()
+    {
+        using var form=FormShowing("wide.png",Png(200,20)); var viewer=form.Viewer; int w=viewer.Width;
+        Draw(viewer,w/8,2); Draw(viewer,w/2,2); Draw(viewer,w*7/8-10,2);
+        var middle=viewer.Strokes[1];
+        viewer.Mode=InkMode.Eraser; Mouse(viewer,"Down",w/8,2); Mouse(viewer,"Up",w/8,2);
+        Assert.Equal(2,viewer.Strokes.Count);
+        viewer.UndoInk();
+        Assert.Same(middle,form.Data.inkDocuments.Values.Single().Single());
+    }
+
+    [Fact]
+    public void APdfShowsPageByPageEachWithItsOwnInkAndAnUnreadableFileShowsNothing()
+    {
+        var pdf="%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R 4 0 R]/Count 2>>endobj\n"+
+            "3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 200 100]>>endobj\n4 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 100 200]>>endobj\ntrailer<</Root 1 0 R>>\n%%EOF\n";
+        using var form=FormShowing("guide.pdf",System.Text.Encoding.ASCII.GetBytes(pdf)); var viewer=form.Viewer;
+        Assert.True(viewer.Image.Width>viewer.Image.Height);
+        Draw(viewer,viewer.Width/2,2);
+        form.HandleKey(Keys.PageDown);
+        Assert.True(viewer.Image.Width<viewer.Image.Height); Assert.Empty(viewer.Strokes);
+        Draw(viewer,viewer.Width/2,2);
+        Assert.Equal(2,form.Data.inkDocuments.Count);
+        form.Register(new[]{NewFile("broken.png",new byte[]{1,2,3})},false); form.ShowDisplay(1);
+        Assert.Null(viewer.Image);
     }
 
     [Fact]
