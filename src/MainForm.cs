@@ -20,7 +20,7 @@ internal sealed class MainForm : Form
     private readonly ComboBox pageBox=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Width=200};
     private readonly SplitContainer split=new SplitContainer{Dock=DockStyle.Fill};
     private readonly BufferedFlowLayoutPanel songList=List(),displayList=List();
-    private readonly Label message=new Label{AutoSize=true,ForeColor=Color.Firebrick,Margin=new Padding(8,8,0,0)};
+    private readonly Label message=new Label{AutoSize=true,ForeColor=Color.Firebrick,Margin=new Padding(8,8,0,0)},liveLabel=new Label{AutoSize=true,Margin=new Padding(4,8,0,0)};
     private readonly Button[] pageButtons;
     internal readonly AudioPlayer Player=new AudioPlayer();
     private readonly Button playButton;
@@ -39,6 +39,13 @@ internal sealed class MainForm : Form
     private List<string> shownPages;
     private int shownPage;
     private string inkKey;
+    internal readonly LiveModeController Live=new LiveModeController();
+    private readonly LiveScreenController screen=new LiveScreenController();
+    internal readonly CheckBox LiveBox=new CheckBox{Text="本番モード",Appearance=Appearance.Button,AutoSize=true};
+    private readonly Timer liveTimer=new Timer{Interval=3000};
+    private FormBorderStyle savedBorder;
+    private FormWindowState savedState;
+    private Rectangle savedBounds;
 
     public MainForm(string folder)
     {
@@ -50,7 +57,7 @@ internal sealed class MainForm : Form
             Tool("ページ削除",(_,__)=>{ if (MessageBox.Show(this,"「"+Page.name+"」を削除しますか？",Text,MessageBoxButtons.YesNo)==DialogResult.Yes) DeletePage(); })};
         var top=new FlowLayoutPanel{Dock=DockStyle.Top,AutoSize=true,Padding=new Padding(6)};
         top.Controls.Add(new Label{Text="ページ",AutoSize=true,Margin=new Padding(3,8,0,0)}); top.Controls.Add(pageBox); top.Controls.AddRange(pageButtons);
-        top.Controls.AddRange(new Control[]{LockBox,CopyBox,Tool("使い方",(_,__)=>{ using var help=new HelpForm(); help.ShowDialog(this); }),message});
+        top.Controls.AddRange(new Control[]{LockBox,CopyBox,LiveBox,liveLabel,Tool("使い方",(_,__)=>{ using var help=new HelpForm(); help.ShowDialog(this); }),message});
         pageBox.SelectedIndexChanged+=(_,__)=>{ if (pageBox.SelectedIndex>=0&&pageBox.SelectedIndex!=Data.currentPage) ShowPage(pageBox.SelectedIndex); };
         LockBox.Checked=Data.pageManagementLocked;
         LockBox.CheckedChanged+=(_,__)=>{ Data.pageManagementLocked=LockBox.Checked; EnablePageButtons(); Save(); };
@@ -75,6 +82,8 @@ internal sealed class MainForm : Form
         Viewer.InkChanged=()=>{ if (inkKey!=null&&!Data.inkDocuments.ContainsKey(inkKey)) Data.inkDocuments[inkKey]=Viewer.Strokes; Save(); };
         Controls.Add(split); Controls.Add(top);
         playTimer.Tick+=(_,__)=>Tick(); playTimer.Start();
+        LiveBox.CheckedChanged+=(_,__)=>SetLive(LiveBox.Checked);
+        liveTimer.Tick+=(_,__)=>{ screen.KeepAppInFront(this); Live.RefreshMute(); };
         ShowVolume(); EnablePageButtons(); RefreshPages(); ShowDisplayPage();
     }
 
@@ -115,11 +124,11 @@ internal sealed class MainForm : Form
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
-        base.OnFormClosing(e);
+        base.OnFormClosing(e); LiveBox.Checked=false;
         var bounds=WindowState==FormWindowState.Normal?Bounds:RestoreBounds;
         Data.windowWidth=bounds.Width; Data.windowHeight=bounds.Height; Data.windowMaximized=WindowState==FormWindowState.Maximized;
         Data.splitterDistance=split.SplitterDistance; Data.splitterRatio=split.SplitterDistance/(double)Math.Max(1,split.Width);
-        Save(); playTimer.Stop(); Player.Dispose();
+        Save(); playTimer.Stop(); Player.Dispose(); Live.Dispose();
     }
 
     private void RefreshPages()
@@ -200,6 +209,7 @@ internal sealed class MainForm : Form
             case Keys.Up: ChangeVolume(2); return true;
             case Keys.Down: ChangeVolume(-2); return true;
             case Keys.D: ducked=!ducked; ChangeVolume(0); return true;
+            case >=Keys.F1 and <=Keys.F9 when LiveBox.Checked: ShowDisplay(key-Keys.F1); return true;
             case Keys.PageUp: MovePage(-1); return true;
             case Keys.PageDown: MovePage(1); return true;
             case Keys.Shift|Keys.Up: if (!Playing&&Data.currentPage>0) ShowPage(Data.currentPage-1); return true;
@@ -244,6 +254,22 @@ internal sealed class MainForm : Form
         if (mode=="playing") started=true; else if (started||mode=="stopped") { Stopped(); return; }
         meter.Frame=(meter.Frame+1)%5; meter.Invalidate();
         var t=TimeSpan.FromMilliseconds(Player.Position); timeLabel.Text=(int)t.TotalMinutes+":"+t.Seconds.ToString("00");
+    }
+
+    private void SetLive(bool on)
+    {
+        if (on)
+        {
+            savedBorder=FormBorderStyle; savedState=WindowState; savedBounds=WindowState==FormWindowState.Normal?Bounds:RestoreBounds;
+            Live.Enable(); screen.HideTaskbars();
+            FormBorderStyle=FormBorderStyle.None; WindowState=FormWindowState.Normal; Bounds=Screen.FromControl(this).Bounds; TopMost=true;
+            liveTimer.Start(); liveLabel.Text=Live.PowerButtonMessage;
+        }
+        else
+        {
+            liveTimer.Stop(); Live.Disable(); screen.RestoreTaskbars();
+            TopMost=false; FormBorderStyle=savedBorder; Bounds=savedBounds; WindowState=savedState; liveLabel.Text="";
+        }
     }
 
     internal void ShowDisplay(int index)

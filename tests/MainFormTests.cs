@@ -170,6 +170,26 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void LiveModeGoesTopmostAndBorderlessAndTakesDownOnlyAConnectedWifiUntilItEnds()
+    {
+        var wifi=NewFile("wifi",System.Text.Encoding.ASCII.GetBytes("School-WiFi"));
+        Environment.SetEnvironmentVariable("NETSH_WIFI_FILE",wifi);
+        Environment.SetEnvironmentVariable("PATH",AppDomain.CurrentDomain.BaseDirectory+Path.PathSeparator+Environment.GetEnvironmentVariable("PATH"));
+        using var form=new MainForm(dir); form.Register(new[]{NewFile("a.png",Png(20,10))},false); form.Show();
+        form.HandleKey(Keys.F1); Assert.Null(form.Viewer.Image);
+        form.LiveBox.Checked=true;
+        Assert.True(form.TopMost); Assert.Equal(FormBorderStyle.None,form.FormBorderStyle);
+        Assert.Equal("電源・スリープボタン：一時的に無効",form.Live.PowerButtonMessage);
+        Assert.Equal("",File.ReadAllText(wifi));
+        form.HandleKey(Keys.F1); Assert.NotNull(form.Viewer.Image);
+        form.LiveBox.Checked=false;
+        Assert.False(form.TopMost); Assert.Equal(FormBorderStyle.Sizable,form.FormBorderStyle);
+        Assert.Equal("School-WiFi",File.ReadAllText(wifi).Trim());
+        File.WriteAllText(wifi,""); form.LiveBox.Checked=true; form.LiveBox.Checked=false;
+        Assert.Equal("",File.ReadAllText(wifi));
+    }
+
+    [Fact]
     public void HelpHoldsFiveTabsAndClosesByItsButton()
     {
         var help=new HelpForm(); help.Show();
