@@ -84,7 +84,7 @@ internal sealed class MainForm : Form
         playTimer.Tick+=(_,__)=>Tick(); playTimer.Start();
         LiveBox.CheckedChanged+=(_,__)=>SetLive(LiveBox.Checked);
         liveTimer.Tick+=(_,__)=>{ screen.KeepAppInFront(this); Live.RefreshMute(); };
-        ShowVolume(); EnablePageButtons(); RefreshPages(); ShowDisplayPage();
+        ChangeVolume(0); EnablePageButtons(); RefreshPages(); ShowDisplayPage();
     }
 
     private PageData Page { get { return Data.pages[Data.currentPage]; } }
@@ -113,7 +113,7 @@ internal sealed class MainForm : Form
         return data;
     }
 
-    internal void Save() { File.WriteAllText(dataFile,new JavaScriptSerializer{MaxJsonLength=int.MaxValue}.Serialize(Data)); }
+    private void Save() { File.WriteAllText(dataFile,new JavaScriptSerializer{MaxJsonLength=int.MaxValue}.Serialize(Data)); }
 
     protected override void OnShown(EventArgs e)
     {
@@ -241,10 +241,8 @@ internal sealed class MainForm : Form
     {
         Volume=Math.Max(0,Math.Min(100,Volume+step));
         // Ducking plays at a third of the set volume, so D again returns to it unchanged.
-        Player.SetVolume(ducked?Volume/3:Volume); ShowVolume();
+        Player.SetVolume(ducked?Volume/3:Volume); volumeLabel.Text="音量 "+Volume+"%"+(ducked?"（ダッキング中）":"");
     }
-
-    private void ShowVolume() { volumeLabel.Text="音量 "+Volume+"%"+(ducked?"（ダッキング中）":""); }
 
     private void Tick()
     {

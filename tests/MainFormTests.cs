@@ -38,7 +38,7 @@ public sealed class MainFormTests : IDisposable
         {
             form.Show(); form.AddPage("入場"); form.Register(new[]{NewFile("a.mp3")},true);
             form.Data.inkDocuments["x"]=new() { new InkStrokeData{points=new() { new InkPointData{x=.5F,y=.25F} },color=7} };
-            form.WindowState=FormWindowState.Normal; form.Size=new System.Drawing.Size(1000,700); form.Close();
+            form.WindowState=FormWindowState.Normal; form.Size=new Size(1000,700); form.Close();
         }
         var data=new MainForm(dir).Data;
         Assert.Equal(new[]{"操作練習","本番用","入場"},data.pages.Select(p=>p.name));
