@@ -21,13 +21,13 @@ internal sealed class LevelMeter : Control
         // These are fixed decorative heights, not measured audio. Frame rotates them, so at Frame
         // 1 bar 0 uses 22.
         int[] heights=Moving? new[]{10,22,15,26,13} : new[]{4,4,4,4,4};
-        using var bg=new SolidBrush(darkMode?Color.FromArgb(111,183,230):Color.FromArgb(31,83,125));
-        for (int i=0;i<5;i++)
+        using var bar=new SolidBrush(darkMode?Color.FromArgb(111,183,230):Color.FromArgb(31,83,125));
+        for (int i=0;i<heights.Length;i++)
         {
-            int h=heights[(i+Frame)%5];
+            int h=heights[(i+Frame)%heights.Length];
             // Bars are 6px wide at a 10px pitch from x=5, so the five bars span 51px and are
             // centred vertically.
-            e.Graphics.FillRectangle(bg,5+i*10,(Height-h)/2,6,h);
+            e.Graphics.FillRectangle(bar,5+i*10,(Height-h)/2,6,h);
         }
     }
 }
