@@ -51,7 +51,7 @@ internal sealed class MainForm : Form
     {
         this.folder=folder; dataFile=Path.Combine(folder,"broadcast-data.json"); Data=LoadData(dataFile);
         Text="らくらく放送がかり"; Font=new Font("Yu Gothic UI",10F); MinimumSize=new Size(900,600);
-        Size=new Size(Math.Max(Data.windowWidth,900),Math.Max(Data.windowHeight,600)); StartPosition=FormStartPosition.CenterScreen;
+        Size=new Size(Math.Max(Data.windowWidth,MinimumSize.Width),Math.Max(Data.windowHeight,MinimumSize.Height)); StartPosition=FormStartPosition.CenterScreen;
         if (Data.windowMaximized) WindowState=FormWindowState.Maximized;
         pageButtons=new[]{Tool("ページ追加",(_,__)=>AddPage(Ask("新しいページの名前",""))),Tool("名前変更",(_,__)=>RenamePage(Ask("ページの名前",Page.name))),
             Tool("ページ削除",(_,__)=>{ if (MessageBox.Show(this,"「"+Page.name+"」を削除しますか？",Text,MessageBoxButtons.YesNo)==DialogResult.Yes) DeletePage(); })};
